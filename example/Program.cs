@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using MoreMegaStructure;
 using QuavaVex.LogisticsCapacities;
 using UnityEngine;
@@ -48,6 +49,12 @@ public static class World
         Slot(Import, 0, 1002, 0, ELogisticStorage.None, ELogisticStorage.Demand);
         Slot(Exchanger, 0, 1003, 700, ELogisticStorage.None, ELogisticStorage.None);
         Home.transport.dispenserPool[Home.transport.dispenserCursor++] = new DispenserComponent { holdupItemCount = 100 };
+    }
+
+    /// <summary>Calls one of the plug-in's messages (Awake, OnDestroy) as the engine does.</summary>
+    public static void Send(Plugin plugin, string message)
+    {
+        typeof(Plugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
     }
 
     public static int Entity(PlanetFactory factory, ItemProto item)
@@ -117,7 +124,7 @@ public static class Program
         foreach (ItemProto item in prefabs) Console.WriteLine("Prefab " + item.Name + " before: " + Limits(item.prefabDesc));
 
         Plugin plugin = new Plugin();
-        plugin.SendMessage("Awake");
+        World.Send(plugin, "Awake");
         VFPreload.InvokeOnLoadWorkEnded();
         foreach (ItemProto item in prefabs) Console.WriteLine("Prefab " + item.Name + " after loading: " + Limits(item.prefabDesc));
         Console.WriteLine("Loaded ILS before game begin: " + Shape(World.Export));
@@ -172,7 +179,7 @@ public static class Program
         World.Export.warperCount = 0;
         for (int frame = 0; frame < 60; frame++) GameMain.logic.LogicFrame();
         Console.WriteLine("After game end, 60 more frames: " + Warpers());
-        plugin.SendMessage("OnDestroy");
+        World.Send(plugin, "OnDestroy");
         Console.WriteLine("Unloaded.");
     }
 

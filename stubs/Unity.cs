@@ -1,16 +1,7 @@
-// Stand-in for UnityEngine (the engine, not rebuilt): only the members the plug-in and its host call.
-using System.Reflection;
-
+// Stand-in for UnityEngine (the engine, not rebuilt): only the members the plug-in calls.
 namespace UnityEngine
 {
-    public class MonoBehaviour
-    {
-        /// <summary>Calls the named method on this object, as the engine does with Awake and OnDestroy.</summary>
-        public void SendMessage(string methodName)
-        {
-            GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null);
-        }
-    }
+    public class MonoBehaviour { }
 
     public struct Vector3
     {

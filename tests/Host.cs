@@ -23,7 +23,7 @@ static class Host
             + "[Megastructures Exchange Station]\nDroneMultiplier = 3\nInternalsMultiplier = 2\n");
         World.Build();
         Plugin = new Plugin();
-        AwakeLog = Logged(() => Plugin.SendMessage("Awake"));
+        AwakeLog = Logged(() => World.Send(Plugin, "Awake"));
         VFPreload.InvokeOnLoadWorkEnded();
     }
 

@@ -32,14 +32,14 @@ public class JobTests
     {
         Host.Begin();
         Plugin.Options.WarperDistribution.Value = true;
-        Host.Plugin.SendMessage("OnDestroy");
+        World.Send(Host.Plugin, "OnDestroy");
         try
         {
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Contains("QuavaVex.LogisticsCapacities"));
             Host.Frames(120);
             Assert.Equal(0, World.Export.warperCount);
         }
-        finally { Host.Plugin.SendMessage("Awake"); }
+        finally { World.Send(Host.Plugin, "Awake"); }
     }
 
     [Fact]
@@ -227,6 +227,22 @@ public class RuleTests
         CodeInstruction Call() => new CodeInstruction(OpCodes.Callvirt, AccessTools.Method(typeof(StationComponent), "DetermineDispatch"));
         Assert.Throws<InvalidOperationException>(() => Scheduling.Transpiler(new[] { Call(), Call() }));
         Assert.All(Scheduling.Transpiler(new[] { Call(), Call(), Call() }), call => Assert.Equal(AccessTools.Method(typeof(Scheduling), "Dispatch"), call.operand));
+    }
+
+    static int dispatches;
+    static void CountDispatch() { dispatches++; }
+
+    [Fact]
+    public void Dispatch_stops_at_the_first_pass_that_launches_nothing()
+    {
+        Host.Begin();
+        Plugin.Options.ShipsPerVisit.Value = 5;
+        World.Export.idleShipCount = 2;
+        Harmony counter = new Harmony("tests.counter");
+        counter.Patch(AccessTools.Method(typeof(StationComponent), "DetermineDispatch"), new HarmonyMethod(typeof(RuleTests), nameof(CountDispatch)));
+        try { Scheduling.Dispatch(World.Export, 1, 1, 600, 1, GameMain.data.galacticTransport.stationPool, null, null, null, null); }
+        finally { counter.UnpatchSelf(); }
+        Assert.Equal((0, 3), (World.Export.idleShipCount, dispatches));
     }
 
     [Fact]
