@@ -449,8 +449,20 @@ namespace QuavaVex.LogisticsCapacities
             return code;
         }
 
-        internal static int Local(int amount) { return Limits.Scale(amount, Plugin.Options.PLS.Storage.Value, int.MaxValue / 4); }
-        internal static int Remote(int amount) { return Limits.Scale(amount, Plugin.Options.ILS.Storage.Value, int.MaxValue / 4); }
+        // The group of the station built (by its prefab) or set (by its id), so that the research
+        // extra is scaled as the storage windows show it. Null keeps the PLS or ILS multiplier.
+        static StationSettings group;
+
+        [HarmonyPrefix()]
+        static void Prefix(PlanetTransport __instance, object[] __args)
+        {
+            PrefabDesc desc = __args[1] as PrefabDesc ?? Stations.Description(__instance.factory, __instance.stationPool[(int)__args[0]]);
+            Shape shape;
+            group = desc != null && Stations.Shapes.TryGetValue(desc, out shape) ? shape.Settings : null;
+        }
+
+        internal static int Local(int amount) { return Limits.Scale(amount, (group ?? Plugin.Options.PLS).Storage.Value, int.MaxValue / 4); }
+        internal static int Remote(int amount) { return Limits.Scale(amount, (group ?? Plugin.Options.ILS).Storage.Value, int.MaxValue / 4); }
     }
 
     [HarmonyPatch]
