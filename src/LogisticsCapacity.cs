@@ -227,9 +227,9 @@ namespace QuavaVex.LogisticsCapacities
             if (original <= 0) return original;
             if (double.IsNaN(multiplier) || double.IsInfinity(multiplier) || multiplier < 1) multiplier = 1;
             double scaled = Math.Max(original, Math.Floor(original * multiplier));
-            // Results at or above about long.MaxValue / 10 are capped at that value, so the cast
-            // to long never sees an out-of-range double.
-            return scaled >= 9.223372036854776E+17 ? long.MaxValue / 10 : (long)scaled;
+            // Results at or above long.MaxValue / 10 are capped at that value, so the cast to long
+            // never sees an out-of-range double.
+            return scaled >= long.MaxValue / 10 ? long.MaxValue / 10 : (long)scaled;
         }
 
         internal static bool Eligible(int pass, int route)
