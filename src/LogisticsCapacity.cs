@@ -604,8 +604,8 @@ namespace QuavaVex.LogisticsCapacities
                 // with the identity rotation.
                 for (int i = old; i < capacity; i++)
                 {
-                    station.shipDiskPos[i] = old > 0 ? station.shipDiskPos[i % old] : new Vector3(0, 0, 0);
-                    station.shipDiskRot[i] = old > 0 ? station.shipDiskRot[i % old] : new Quaternion(0, 0, 0, 1);
+                    station.shipDiskPos[i] = old > 0 ? station.shipDiskPos[i % old] : Vector3.zero;
+                    station.shipDiskRot[i] = old > 0 ? station.shipDiskRot[i % old] : Quaternion.identity;
                 }
             }
             // energyMax is never set below the stored energy, so loading with a smaller multiplier
