@@ -263,33 +263,33 @@ namespace QuavaVex.LogisticsCapacities
         [HarmonyPriority(Priority.VeryHigh), HarmonyPrefix()]
         internal static bool Tick(GalacticTransport __instance, long time)
         {
-            Settings s = Plugin.Options;
+            Settings options = Plugin.Options;
             // With factor 1, or with optimization off, the native GameTick runs. Its
             // DetermineDispatch calls are still redirected to Dispatch by the transpiler below, so
             // ShipsPerVisit applies either way.
-            if (!s.Optimize.Value || s.Factor.Value <= 1) return true;
+            if (!options.Optimize.Value || options.Factor.Value <= 1) return true;
             GameData data = __instance.gameData;
             if (data == null || data.history == null || data.statistics == null || data.statistics.production == null || __instance.stationPool == null) return true;
-            GameHistoryData h = data.history;
-            int cargo = Cargo.Ship(h.logisticShipCarries);
-            float sail = h.logisticShipSailSpeedModified;
-            float warp = h.logisticShipWarpDrive ? h.logisticShipWarpSpeedModified : sail;
+            GameHistoryData history = data.history;
+            int cargo = Cargo.Ship(history.logisticShipCarries);
+            float sail = history.logisticShipSailSpeedModified;
+            float warp = history.logisticShipWarpDrive ? history.logisticShipWarpSpeedModified : sail;
             // Slots at or past stationCursor are not scanned, and the limit never exceeds the
             // array length.
             int limit = Math.Min(__instance.stationCursor, __instance.stationPool.Length);
             for (int pass = 1; pass <= 6; pass++)
             {
-                // route = pass % 6 turns pass 6 into route 0, while the period still uses pass 6.
-                // So that tier shares the six-step period with passes 4 and 5.
-                int route = pass % 6, interval = Limits.Period(pass, s.ShipInterval.Value, s.Factor.Value), first = Limits.First(time, interval);
-                for (int station = first; station < limit; station += interval)
+                // priority = pass % 6 turns pass 6 into priority 0, while the period still uses
+                // pass 6. So that tier shares the six-step period with passes 4 and 5.
+                int priority = pass % 6, interval = Limits.Period(pass, options.ShipInterval.Value, options.Factor.Value), first = Limits.First(time, interval);
+                for (int slot = first; slot < limit; slot += interval)
                 {
-                    StationComponent s0 = __instance.stationPool[station];
+                    StationComponent station = __instance.stationPool[slot];
                     // gid must equal the slot index, so a stale or moved entry is not dispatched
                     // from the wrong slot.
-                    if (s0 != null && s0.id > 0 && s0.gid == station && Limits.Eligible(route, s0.routePriority))
+                    if (station != null && station.id > 0 && station.gid == slot && Limits.Eligible(priority, station.routePriority))
                     {
-                        Dispatch(s0, sail, warp, cargo, route, __instance.stationPool, data.statistics.production.factoryStatPool,
+                        Dispatch(station, sail, warp, cargo, priority, __instance.stationPool, data.statistics.production.factoryStatPool,
                             data.factories, data.galaxy, data.statistics.traffic);
                     }
                 }
@@ -383,11 +383,11 @@ namespace QuavaVex.LogisticsCapacities
             Add(targets, typeof(ItemProto), "GetPropValue");
             Add(targets, typeof(UIPlayerDeliveryPanel), "_OnUpdate");
             // The BuildToolOpt methods are patched only when that type and method exist.
-            Type cargo = AccessTools.TypeByName("BuildToolOpt.GalacticTransport_Patch");
-            if (cargo != null)
+            Type buildToolOpt = AccessTools.TypeByName("BuildToolOpt.GalacticTransport_Patch");
+            if (buildToolOpt != null)
             {
-                MethodInfo prefix = AccessTools.Method(cargo, "RefreshTraffic_Prefix");
-                MethodInfo postfix = AccessTools.Method(cargo, "Guard_Postfix");
+                MethodInfo prefix = AccessTools.Method(buildToolOpt, "RefreshTraffic_Prefix");
+                MethodInfo postfix = AccessTools.Method(buildToolOpt, "Guard_Postfix");
                 if (prefix != null) targets.Add(prefix);
                 if (postfix != null) targets.Add(postfix);
             }
