@@ -43,14 +43,14 @@ internal static class Warpers
 
     private static void Tick()
     {
-        Settings? o = Plugin.Options;
-        if (failed || o == null || !o.WarperDistribution.Value) return;
+        Settings? options = Plugin.Options;
+        if (failed || options == null || !options.WarperDistribution.Value) return;
         GameData? data = GameMain.data;
         long tick = GameMain.gameTick;
         // Handles at most one run per game tick.
         if (data == null || data.factories == null || tick == lastTick) return;
         lastTick = tick;
-        int interval = Math.Max(1, o.WarperInterval.Value);
+        int interval = Math.Max(1, options.WarperInterval.Value);
         // Keeps the slice in 0..interval-1 even for a negative tick, so each factory index is
         // served once every interval ticks.
         int slice = (int)((tick % interval + interval) % interval);
@@ -61,7 +61,7 @@ internal static class Warpers
                 PlanetFactory? factory = data.factories[i];
                 // tick / interval grows by one per full round, which rotates the first receiver
                 // served.
-                if (factory != null) Transfer(factory.transport, o.WarperTarget.Value, tick / interval);
+                if (factory != null) Transfer(factory.transport, options.WarperTarget.Value, tick / interval);
             }
         }
         catch (Exception error)
@@ -79,10 +79,10 @@ internal static class Warpers
         // Inc is split evenly per item, and the leftover inc % count goes with the last items
         // taken. With count 10 and inc 23, taking 4 removes 8 and taking 10 removes all 23. The
         // long cast keeps the product from overflowing.
-        int incremented = (int)((long)(slot.inc / slot.count) * removed +
+        int removedInc = (int)((long)(slot.inc / slot.count) * removed +
             Math.Max(0, slot.inc % slot.count - (slot.count - removed)));
         slot.count -= removed;
-        slot.inc -= incremented;
+        slot.inc -= removedInc;
         return removed;
     }
 
