@@ -13,7 +13,7 @@ using Xunit;
 public class JobTests
 {
     [Fact]
-    public void J1_Awake_binds_clamped_settings_drops_obsolete_keys_and_saves()
+    public void Awake_binds_clamped_settings_drops_obsolete_keys_and_saves()
     {
         Host.Begin();
         IniData file = new FileIniDataParser().ReadFile(Host.SettingsPath);
@@ -28,7 +28,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_OnDestroy_removes_the_patches_and_detaches_warpers()
+    public void OnDestroy_removes_the_patches_and_detaches_warpers()
     {
         Host.Begin();
         Plugin.Options.WarperDistribution.Value = true;
@@ -43,7 +43,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_Prefabs_are_scaled_by_group_once()
+    public void Prefabs_are_scaled_by_group_once()
     {
         Host.Begin();
         VFPreload.InvokeOnLoadWorkEnded();
@@ -56,7 +56,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_Loaded_stations_grow_and_keep_items_carriers_and_energy()
+    public void Loaded_stations_grow_and_keep_items_carriers_and_energy()
     {
         string log = Host.Logged(Host.Begin);
         StationComponent ils = World.Export;
@@ -68,7 +68,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_A_new_station_is_sized_with_scaled_research_storage()
+    public void A_new_station_is_sized_with_scaled_research_storage()
     {
         Host.Begin();
         StationComponent ils = World.Away.transport.NewStationComponent(World.Entity(World.Away, World.ILS), World.ILS.prefabDesc);
@@ -78,7 +78,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_A_slot_limit_reaches_the_prefab_maximum_plus_scaled_research()
+    public void A_slot_limit_reaches_the_prefab_maximum_plus_scaled_research()
     {
         Host.Begin();
         World.Home.transport.SetStationStorage(World.Source.id, 1, 1004, int.MaxValue, ELogisticStorage.Supply, ELogisticStorage.None);
@@ -88,7 +88,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_Storage_research_reapplies_stations_and_other_research_does_not()
+    public void Storage_research_reapplies_stations_and_other_research_does_not()
     {
         Host.Begin();
         World.Source.energyMax = 0;
@@ -99,7 +99,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_Storage_windows_show_research_scaled_by_group_and_clamped()
+    public void Storage_windows_show_research_scaled_by_group_and_clamped()
     {
         Host.Begin();
         Assert.Equal(2000, new UIStationStorage { station = World.Source }.GetAdditionStorage());
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_Drones_vessels_and_couriers_carry_their_multiplied_capacity()
+    public void Drones_vessels_and_couriers_carry_their_multiplied_capacity()
     {
         Host.Begin();
         Host.Frames(1);
@@ -131,7 +131,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_Drones_dispatch_every_DroneTaskInterval()
+    public void Drones_dispatch_every_DroneTaskInterval()
     {
         Host.Begin();
         Plugin.Options.DroneInterval.Value = 7;
@@ -143,7 +143,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_Native_vessel_tiers_fire_every_1_3_and_6_ShipTaskIntervals()
+    public void Native_vessel_tiers_fire_every_1_3_and_6_ShipTaskIntervals()
     {
         Host.Begin();
         Plugin.Options.ShipInterval.Value = 7;
@@ -152,7 +152,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_A_visit_releases_up_to_ShipReleasePerTick_vessels()
+    public void A_visit_releases_up_to_ShipReleasePerTick_vessels()
     {
         Host.Begin();
         Plugin.Options.ShipsPerVisit.Value = 3;
@@ -162,7 +162,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_Amortized_scheduling_strides_visits_and_factor_1_keeps_the_native_loop()
+    public void Amortized_scheduling_strides_visits_and_factor_1_keeps_the_native_loop()
     {
         Host.Begin();
         Plugin.Options.Optimize.Value = true;
@@ -177,7 +177,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_Assembly_buffer_limits_follow_InternalsMultiplier()
+    public void Assembly_buffer_limits_follow_InternalsMultiplier()
     {
         Host.Begin();
         StarAssembly assembly = new StarAssembly();
@@ -186,7 +186,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_Warpers_move_into_ILS_reserves_planet_by_planet_until_game_end()
+    public void Warpers_move_into_ILS_reserves_planet_by_planet_until_game_end()
     {
         Host.Begin();
         Plugin.Options.WarperDistribution.Value = true;
